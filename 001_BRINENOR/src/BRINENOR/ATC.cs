@@ -1,0 +1,277 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime;
+using System.Runtime.InteropServices;
+using System.Diagnostics;
+using System.Threading;
+ 
+
+namespace BRINENOR
+{
+    /// <summary>
+    /// Process-wide holder for the single COM audiometer instance.
+    /// </summary>
+    public static class ATC
+    {
+        public static volatile AudioTympCtrl.Audiometer Audiometer;
+        static volatile bool InitBusy;
+
+
+        //-------------------Initialisation-----------------
+
+        public static bool Init()
+        {
+            bool RetVal = false;
+
+            // Callers wait while another Init is running.
+            while (InitBusy) //wait until previous init attempt is complete
+                Thread.Sleep(100);
+            InitBusy = true;
+
+            try
+            {
+                // The object is created only when none exists yet. Later calls return true without
+                // recreating it.
+                if (Audiometer == null)
+                {
+                    // Leftover helper processes are ended before a new instance starts, so it does
+                    // not meet old ones.
+                    CleanupProcesses(); //this Init SDK method can be called twice in a row so harmless stop existing
+
+                    //this will start AudioTympCtrl.exe
+                    Audiometer = (AudioTympCtrl.Audiometer)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("BE0242CE-8497-4969-AD33-91824E6842DA")));
+
+                    // Pause after creation before the instance is used.
+                    Thread.Sleep(300);
+                }
+
+                RetVal = true;
+
+            }
+            catch (Exception e)
+            {
+            }
+            // Exceptions are swallowed and false is returned. InitBusy is cleared in both cases.
+            InitBusy = false;
+            return RetVal;
+        }
+
+        /// <summary>
+        /// Runs two passes with pauses: first the controller processes, then the plugin process.
+        /// </summary>
+        public static void CleanupProcesses()
+        {
+            //----- these 2 processes are started by the sdk but not closed correctly 
+            //----- so they must be closed by us
+            string Processnames = "";
+            var aProcesses = Process.GetProcesses();
+            foreach (Process aProcess in aProcesses)
+            {
+                Processnames += aProcess.ProcessName + " ; \r\n";
+                if ((aProcess.ProcessName == "CyvoVia controller")
+                   || (aProcess.ProcessName == "AUDIOT~2")
+                   || (aProcess.ProcessName == "AudioTympCtrl.exe")
+                   || (aProcess.ProcessName == "AudioTympCtrl")
+                   )
+                {
+                    aProcess.Kill();
+                }
+            }
+            Thread.Sleep(200);
+
+            Processnames = "";
+            aProcesses = Process.GetProcesses();
+            foreach (Process aProcess in aProcesses)
+            {
+                Processnames += aProcess.ProcessName + " ; \r\n";
+                if (aProcess.ProcessName == "TonedThresholdAudiometryPlugin")
+                {
+                    aProcess.Kill();
+                }
+            }
+            Thread.Sleep(300);
+        }
+
+        public static bool IsReady()
+        {
+            bool RetVal = false;
+            try
+            {
+                // Returns false when Audiometer is null or the property read throws.
+                RetVal = Audiometer.isReady;
+            }
+            catch (Exception e)
+            {
+            }
+            return RetVal;
+        }
+
+
+        public static List<String> SpeechLanguageList()
+        {
+            List<String> retval = new List<String>();
+            // Errors are reported as an "*error* " entry in the returned list rather than thrown.
+            string[] xLanguageList = "".Split(',');
+            char x15 = "$"[0];
+            char x16 = "#"[0];
+            char x22;
+            String xLangName;
+            try
+            {
+                xLangName = Audiometer.SpeechLanguageList;
+                xLanguageList = xLangName.Split(',');
+
+                foreach (string xLang in xLanguageList)
+                {
+                    xLangName = xLang;
+                    xLangName = xLangName.Replace("\"", "");
+                    // Quotes are stripped first. Entries beginning with '$' or '#' are dropped,
+                    // and one named list is excluded. An empty entry throws here and ends up as an
+                    // error entry.
+                    x22 = xLangName[0];
+                    if ((x22 != x15) && (x22 != x16))
+                    {
+                        if (xLangName != "Zulu word list read by a man [BRINENOR zul ZA M2]")
+                        {
+                            retval.Add(xLangName);
+                        }
+                    }
+                }
+                    
+            }
+            catch(Exception e)
+            {
+                retval.Add("*error* " + e.Message);
+            }
+            return retval;
+        }
+
+
+        public static void SpeechLanguage(String SpeechLanguage) 
+        {
+            try
+            {
+                Audiometer.SpeechLanguage = SpeechLanguage;
+            }
+            catch (Exception e)
+            {
+
+            }
+        }
+
+
+        public static List<string> SpeechCategoryList()
+        {
+            List<String> retval = new List<String>();
+            string[] l_CategoryList = "".Split(',');
+            String l_CategoryName;
+            try
+            {
+                l_CategoryName = Audiometer.SpeechCategoryList;
+                l_CategoryList = l_CategoryName.Split(',');
+
+                foreach (string xLang in l_CategoryList)
+                {
+                    l_CategoryName = xLang;
+                    l_CategoryName = l_CategoryName.Replace("\"", "");
+                    retval.Add(l_CategoryName);
+                }
+
+            }
+            catch (Exception e)
+            {
+                retval.Add("*error* " + e.Message);
+            }
+            return retval;
+        }
+
+        public static void SpeechCategory(String SpeechCategory)
+        {
+            try
+            {
+                Audiometer.SpeechCategory = SpeechCategory;
+            }
+            catch (Exception e)
+            {
+
+            }
+        }
+
+        /// <summary>
+        /// Items are kept exactly as delivered, quotes included. On error the list is returned
+        /// partial or empty, with no error entry.
+        /// </summary>
+        public static List<string> SpeechItemList()
+        {
+            List<String> retval = new List<String>();
+            string[] l_ItemList = "".Split(',');
+
+            String l_ItemName;
+            try
+            {
+                l_ItemName = Audiometer.SpeechItemList;
+                l_ItemList = l_ItemName.Split(',');
+                foreach (string xLang in l_ItemList)
+                {
+                    l_ItemName = xLang;
+                    retval.Add(l_ItemName);
+                }
+            }
+            catch (Exception e)
+            {
+
+            }
+            return retval;
+        }
+
+        /// <summary>
+        /// The level is fixed at 80. Any side other than "L" (case-insensitive) plays right, and
+        /// only one side is ever active.
+        /// </summary>
+        public static void Play(String ItemName, String LR)
+        {
+            Audiometer.SpeechItem = ItemName;
+            Audiometer.SpeechLevel = 80;
+            if (LR.ToUpper() == "L")
+            {
+                Audiometer.SpeechRightActive = false;
+                Audiometer.SpeechLeftActive = true;
+            }
+            else
+            {
+                Audiometer.SpeechRightActive = true;
+                Audiometer.SpeechLeftActive = false;
+            }
+        }
+
+        /// <summary>
+        /// Turns capture back on for both sides.
+        /// </summary>
+        public static void TrainingNext()
+        {
+            Audiometer.AudioCaptureLeftActive = true;
+            Audiometer.AudioCaptureRightActive = true;
+        }
+
+        /// <summary>
+        /// Index 0, 1 and 2 map to levels 40, 60 and 80. Any other index leaves the level
+        /// unchanged.
+        /// </summary>
+        public static void PlayTestSound(int ItemIndex)
+        {
+            switch (ItemIndex)
+            {
+                case 0:
+                    Audiometer.SpeechLevel = 40;
+                    break;
+                case 1:
+                    Audiometer.SpeechLevel = 60;
+                    break;
+                case 2:
+                    Audiometer.SpeechLevel = 80;
+                    break;
+            }
+        }
+
+    }
+}
