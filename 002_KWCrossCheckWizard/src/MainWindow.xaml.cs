@@ -21,6 +21,7 @@ namespace KWCrossCheckWizard
     public partial class MainWindow : MetroWindow
     {
         private Audiometer _audiometer;
+        private KW_CrossCheck kwCrossCheck;
         public Audiometer audiometer
         {
             get
@@ -159,7 +160,7 @@ namespace KWCrossCheckWizard
             {
                 eMoyoPluginManager.eMoyoPlugin.logError(ex, AppManager.JOB_NAME);
                 Application.Current.Dispatcher.Invoke((Action)(async () => {
-                    await UIHelper.ShowEmoyoError(ex, AppManager.WindowName);
+                    await UIHelper.ShowSyratecError(ex, AppManager.WindowName);
                 }));
                 return false;
             }

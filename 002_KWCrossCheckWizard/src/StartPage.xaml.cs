@@ -12,6 +12,7 @@ namespace KWCrossCheckWizard
     public partial class StartPage : Page
     {
         private AudioTympCtrl.Audiometer audiometer;
+        private CrossCheckCS.KW_CrossCheck kwCrossCheck;
 
         public StartPage(AudioTympCtrl.Audiometer atc, CrossCheckCS.KW_CrossCheck kw)
         {
@@ -47,7 +48,7 @@ namespace KWCrossCheckWizard
                 // The error dialog is awaited inside an async lambda, so Invoke returns before the
                 // dialog closes.
                 Application.Current.Dispatcher.Invoke((Action)(async () => {
-                    await Helpers.UIHelper.ShowEmoyoError(ex, AppManager.WindowName);
+                    await Helpers.UIHelper.ShowSyratecError(ex, AppManager.WindowName);
                 }));
             }
         }

@@ -18,6 +18,7 @@ namespace KWCrossCheckWizard.View
     {
         // Implementation
         private Audiometer audiometer;
+        private KW_CrossCheck kwCrossCheck;
         private List<KW_CrossCheckResult> m_cross_check_results;
 
         public DetailPage(Audiometer atc, KW_CrossCheck kw, List<KW_CrossCheckResult> cross_check_results)
@@ -74,7 +75,7 @@ namespace KWCrossCheckWizard.View
                 eMoyoPlugin.logError(ex, "KWCrossCheck");
                 // Invoke returns at the lambda's first await, so the error dialog is not waited
                 // for.
-                System.Windows.Application.Current.Dispatcher.Invoke(new Action(async () => { await UIHelper.ShowEmoyoError(ex, Name); }));
+                System.Windows.Application.Current.Dispatcher.Invoke(new Action(async () => { await UIHelper.ShowSyratecError(ex, Name); }));
             }
         }
 
@@ -133,7 +134,7 @@ namespace KWCrossCheckWizard.View
             {
                 //return error to emoyo pluginmanager for logging
                 eMoyoPlugin.logError(ex, "KWCrossCheck");
-                System.Windows.Application.Current.Dispatcher.Invoke(new Action(async () => { await UIHelper.ShowEmoyoError(ex, Name); }));
+                System.Windows.Application.Current.Dispatcher.Invoke(new Action(async () => { await UIHelper.ShowSyratecError(ex, Name); }));
             }
         }
     }

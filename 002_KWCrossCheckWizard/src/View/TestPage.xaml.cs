@@ -38,6 +38,7 @@ namespace KWCrossCheckWizard.View
         List<KW_CrossCheckResult> m_results = new List<KW_CrossCheckResult>();
         private static char m_current_playside;
         private AudioTympCtrl.Audiometer audiometer;
+        private KW_CrossCheck kwCrossCheck;
         private Button m_but_detail;
         private Button m_but_book_calibration;
         private Button m_but_finish;
@@ -103,7 +104,7 @@ namespace KWCrossCheckWizard.View
                 Application.Current.Dispatcher.Invoke(new Action(async () =>
                 {
                 // Show error message (running on UI thread)
-                await Helpers.UIHelper.ShowEmoyoError(eX, this.Name);
+                await Helpers.UIHelper.ShowSyratecError(eX, this.Name);
                 }));
             }
         }
@@ -128,7 +129,7 @@ namespace KWCrossCheckWizard.View
                 Application.Current.Dispatcher.Invoke(new Action(async () =>
                 {
                 // Show error message (running on UI thread)
-                await Helpers.UIHelper.ShowEmoyoError(eX, this.Name);
+                await Helpers.UIHelper.ShowSyratecError(eX, this.Name);
                 }));
             }
         }
@@ -161,7 +162,7 @@ namespace KWCrossCheckWizard.View
                 Application.Current.Dispatcher.Invoke(new Action(async () =>
                 {
                 // Show error message (running on UI thread)
-                await Helpers.UIHelper.ShowEmoyoError(eX, this.Name);
+                await Helpers.UIHelper.ShowSyratecError(eX, this.Name);
                 }));
             }
         }
@@ -211,7 +212,7 @@ namespace KWCrossCheckWizard.View
                 Application.Current.Dispatcher.Invoke(new Action(async () =>
                 {
                 // Show error message (running on UI thread)
-                await Helpers.UIHelper.ShowEmoyoError(ex, this.Name);
+                await Helpers.UIHelper.ShowSyratecError(ex, this.Name);
                 }));
                 TestInterruptedWithError(ex.Message);
             }
@@ -636,7 +637,7 @@ namespace KWCrossCheckWizard.View
                 Application.Current.Dispatcher.Invoke(new Action(async () =>
                 {
                 // Show error message (running on UI thread)
-                await Helpers.UIHelper.ShowEmoyoError(eX, this.Name);
+                await Helpers.UIHelper.ShowSyratecError(eX, this.Name);
                 }));
             }
         }
@@ -663,7 +664,7 @@ namespace KWCrossCheckWizard.View
                 Application.Current.Dispatcher.Invoke(new Action(async () =>
                 {
                 // Show error message (running on UI thread)
-                await Helpers.UIHelper.ShowEmoyoError(eX, this.Name);
+                await Helpers.UIHelper.ShowSyratecError(eX, this.Name);
                 }));
             }
         }
