@@ -229,8 +229,8 @@ namespace ZalneLor
             // Everything else, including an empty description, is treated as earphones.
             var insert = !string.IsNullOrEmpty(transducer) && transducer.IndexOf("insert", StringComparison.OrdinalIgnoreCase) >= 0;
             var output = insert
-                ? (ear == Ear.Right ? SignalOutput.InsertRight : ear == Ear.Left ? SignalOutput.InsertLeft : SignalOutput.InsertBinaural)
-                : (ear == Ear.Right ? SignalOutput.EarphoneRight : ear == Ear.Left ? SignalOutput.EarphoneLeft : SignalOutput.EarphoneBinaural);
+                ? (ear == Ear.Right ? SignalOutput.InsertPhoneRight : ear == Ear.Left ? SignalOutput.InsertPhoneLeft : SignalOutput.InsertPhoneBinaural)
+                : (ear == Ear.Right ? SignalOutput.AirConductorRight : ear == Ear.Left ? SignalOutput.AirConductorLeft : SignalOutput.AirConductorBinaural);
             var curve = new SpeechCurve { Output = output, StimulusMaterial = material, SpeechThresholdType = thresholdType, SinglePointOnly = singlePointOnly, WordListName = listName, TransducerDescription = transducer };
             if (single != null) curve.Points.Add(single);
             return curve;

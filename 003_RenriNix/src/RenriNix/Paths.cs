@@ -21,7 +21,7 @@ namespace RenriNix
         /// the Users group Modify on it and everything underneath.
         /// </summary>
         public static readonly string AppFolder =
-            Path.Combine(@"C:\ProgramData\BelvaDex\Apps", AppName);
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BelvaDex", "Apps", AppName);
 
         /// <summary>Filed documents, one per answered request.</summary>
         public static readonly string FiledDocumentsOutbox =

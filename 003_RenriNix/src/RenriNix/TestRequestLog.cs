@@ -18,7 +18,8 @@ namespace RenriNix
         /// When this folder is missing, IsEnabled is false and every entry is dropped without
         /// error.
         /// </summary>
-        private const string LogFolder = @"C:\ProgramData\BelvaDex\Logs";
+        private static readonly string LogFolder = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BelvaDex", "Logs");
         private const string LogFileName = "RenriNix.log";
 
         private static readonly object WriteLock = new object();
