@@ -12,7 +12,8 @@ namespace ZalneLor
     /// </summary>
     internal static class AppLog
     {
-        private const string LogFolder = @"C:\ProgramData\BelvaDex\Logs";
+        private static readonly string LogFolder = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BelvaDex", "Logs");
         private const string LogFileName = "ZalneLor.log";
         private static readonly object WriteLock = new object();
 
