@@ -608,7 +608,7 @@ namespace ZalneLor
         /// record, then stamps the record's id on the NOAH patient and opens the record. When target
         /// is null the patient goes to BelvaDex's default folder.
         /// </summary>
-        static int FilePatientIntoMos(NoahSession noah, NoahPatient patient, Settings settings,
+        internal static int FilePatientIntoMos(NoahSession noah, NoahPatient patient, Settings settings,
                                       PatientHandoff.TargetFolder target = null)
         {
             string path;
@@ -667,7 +667,7 @@ namespace ZalneLor
             // Stamping the NOAH patient with the record id is what later lets
             // TrySelectPatientByStamp switch NOAH straight to this patient.
             noah.StampCurrentPatient(id, patient.Guid);
-            mos.OpenRecordViaLink(id);
+            mos.OpenRecord(id, settings.StartTestPluginFolder);
             AppLog.Info("PatientSync: the patient created in NOAH is now BelvaDex record " + id + ".");
             return 0;
         }

@@ -8,7 +8,9 @@ namespace ZalneLor
     ///   /register, /unregister                 the installer and uninstaller;
     ///   /alreadyinnoah &lt;query.ini&gt;            BelvaDex asks which tests NOAH already holds;
     ///   /newpatient &lt;folderId&gt; &lt;folderName&gt;  BelvaDex's New record in the NOAH folder;
-    ///   /editpatient &lt;query.ini&gt;              BelvaDex's Edit NOAH record.
+    ///   /editpatient &lt;query.ini&gt;              BelvaDex's Edit NOAH record;
+    ///   /send &lt;send.ini&gt;                      BelvaDex hands one record's tests to NOAH;
+    ///   (no arguments)                         NOAH's CyvoVia button, or NOAH showing a stored result.
     /// The exit code is the job's result.
     /// </summary>
     internal static class Program
@@ -36,6 +38,10 @@ namespace ZalneLor
                         return PatientSync.AddPatientThroughNoah(first, args.Length > 2 ? args[2] : null);
                     case "/editpatient":
                         return PatientSync.EditPatientThroughNoah(first);
+                    case "/send":
+                        return SendToNoah.Run(first);
+                    case "":
+                        return RunFromNoah();
                     default:
                         AppLog.Error("Program: unknown command line '" + string.Join(" ", args) + "'.");
                         return 1;
@@ -70,6 +76,52 @@ namespace ZalneLor
             AppLog.Info("Program: NOAH " + version + " is installed.");
             NoahModuleRegistration.Register();
             return 0;
+        }
+
+        /// <summary>
+        /// NOAH launched the module: with an existing action it shows that stored result; with none
+        /// (the CyvoVia button) it files the patient NOAH has selected into BelvaDex.
+        /// </summary>
+        private static int RunFromNoah()
+        {
+            string refusal;
+            NoahSession connection = NoahSession.ConnectWaitingForOtherCopy(TimeSpan.FromSeconds(15), out refusal);
+            if (connection == null)
+            {
+                AppLog.Error("Program: could not connect to NOAH - " + refusal);
+                ShowMessage("The CyvoVia module could not connect to NOAH: " + refusal);
+                return 1;
+            }
+            using (NoahSession noah = connection)
+            {
+                try
+                {
+                    NoahLaunchContext launch = noah.LaunchContext;
+                    if (launch.IsViewRequest)
+                    {
+                        ShowMessage(StoredResultSummary.Describe(launch.ExistingAction.GetPublicData(), launch.DataTypeCode,
+                            launch.DataFormat, launch.ActionCreatedUtc, launch.ExistingAction.Description));
+                        return 0;
+                    }
+                    if (launch.IsPrintRequest)
+                    {
+                        AppLog.Info("Program: NOAH asked for a print; this module prints nothing.");
+                        return 0;
+                    }
+                    NoahPatient patient = noah.GetCurrentPatient();
+                    if (patient == null)
+                    {
+                        AppLog.Error("Program: the CyvoVia button was pressed with no patient selected in NOAH.");
+                        ShowMessage("No patient is selected in NOAH. Select the patient, then click the CyvoVia button again.");
+                        return 1;
+                    }
+                    return PatientSync.FilePatientIntoMos(noah, patient, Settings.Load());
+                }
+                finally
+                {
+                    noah.Disconnect();
+                }
+            }
         }
 
         /// <summary>Operator text, shown when the job ends; the caller has logged it already.</summary>
