@@ -21,6 +21,9 @@ namespace RenriNix.Tests
         readonly List<string> _folders = new List<string>();
         Process _belvaDex;
 
+        /// <summary>What the BelvaDex stand-in printed.</summary>
+        public readonly List<string> BelvaDexOutput = new List<string>();
+
         public AdapterRig()
         {
             DeleteIfThere(Path.Combine(AdapterFolder, "OpenRequest.json"));
@@ -36,6 +39,7 @@ namespace RenriNix.Tests
         {
             DeleteIfThere(PortFile);
             _belvaDex = Start("BelvaDex.exe", "");
+            _belvaDex.OutputDataReceived += (s, e) => { lock (BelvaDexOutput) if (e.Data != null) BelvaDexOutput.Add(e.Data); };
             var until = DateTime.UtcNow.AddSeconds(20);
             while (!File.Exists(PortFile) && DateTime.UtcNow < until) Thread.Sleep(100);
             Assert(File.Exists(PortFile), "the BelvaDex stand-in did not start");
@@ -50,6 +54,8 @@ namespace RenriNix.Tests
                 WorkingDirectory = Bin
             };
             start.EnvironmentVariables["WEBVIEW2_BROWSER_EXECUTABLE_FOLDER"] = runtimeFolder ?? Bin;
+            // No display: the module's message boxes go to its log instead of waiting for a click.
+            start.EnvironmentVariables.Remove("DISPLAY");
             var process = Process.Start(start);
             process.BeginOutputReadLine();
             return process;
