@@ -67,9 +67,9 @@ namespace ZalneLor
             var export = new AudiogramExport
             {
                 TestMethod = string.IsNullOrWhiteSpace(caption) ? null : caption.Trim(),
-                AudiometerMakeModel = Text(root, "device_model"),
-                AudiometerSerialNumber = Text(root, "serial"),
-                LastCalibration = ParseDate(Text(root, "calibration_date"))
+                AudiometerMakeModel = SpeechConverter.Text(root, "device_model"),
+                AudiometerSerialNumber = SpeechConverter.Text(root, "serial"),
+                LastCalibration = ParseDate(SpeechConverter.Text(root, "calibration_date"))
             };
             var refusals = new List<string>();
             foreach (var entry in curves)
@@ -78,7 +78,7 @@ namespace ZalneLor
                 if (saved == null) continue;
                 var curve = MakeCurve(saved, refusals);
                 if (curve == null || curve.Points.Count == 0) continue;
-                switch ((Text(saved, "kind") ?? "threshold").Trim().ToLowerInvariant())
+                switch ((SpeechConverter.Text(saved, "kind") ?? "threshold").Trim().ToLowerInvariant())
                 {
                     case "ucl": export.UncomfortableLevelCurves.Add(curve); break;
                     case "mcl": export.MostComfortableLevelCurves.Add(curve); break;
@@ -102,15 +102,15 @@ namespace ZalneLor
 
         private static AudiogramCurve MakeCurve(Dictionary<string, object> saved, List<string> refusals)
         {
-            var side = Number(saved, "side");
+            var side = SpeechConverter.Number(saved, "side");
             if (side != 0 && side != 1 && side != 2)
             {
                 refusals.Add("One pure-tone curve has no valid ear recorded and was not sent.");
                 return null;
             }
             var ear = (Ear)(int)side.Value;
-            var transducer = Text(saved, "transducer");
-            var conduction = (Text(saved, "conduction") ?? "air").Trim().ToLowerInvariant();
+            var transducer = SpeechConverter.Text(saved, "transducer");
+            var conduction = (SpeechConverter.Text(saved, "conduction") ?? "air").Trim().ToLowerInvariant();
             var curve = new AudiogramCurve
             {
                 SignalOutput = OutputFor(ear, conduction, transducer),
@@ -123,20 +123,20 @@ namespace ZalneLor
             foreach (var item in points ?? new object[0])
             {
                 var point = item as Dictionary<string, object>;
-                var frequency = Number(point, "frequency_hz");
-                var level = Number(point, "level_db_hl");
+                var frequency = SpeechConverter.Number(point, "frequency_hz");
+                var level = SpeechConverter.Number(point, "level_db_hl");
                 if (!frequency.HasValue || !level.HasValue)
                 {
                     refusals.Add("One pure-tone point has no frequency or level recorded and was not sent.");
                     continue;
                 }
                 var masked = point.TryGetValue("masked", out raw) && raw is bool ? (bool?)raw : null;
-                var maskingLevel = Number(point, "masking_level_db_hl");
+                var maskingLevel = SpeechConverter.Number(point, "masking_level_db_hl");
                 curve.Points.Add(new AudiogramPoint
                 {
                     FrequencyHz = (int)Math.Round(frequency.Value),
                     LevelDbHl = level.Value,
-                    Status = StatusFor(Text(point, "response")),
+                    Status = StatusFor(SpeechConverter.Text(point, "response")),
                     Masked = masked == true && maskingLevel.HasValue,
                     MaskingLevelDbHl = maskingLevel ?? 0,
                     MaskedAsRecorded = masked,
@@ -176,19 +176,6 @@ namespace ZalneLor
                 return parsed;
             AppLog.Error("PureToneConverter: the date '" + text + "' could not be read; omitting it.");
             return null;
-        }
-
-        private static string Text(Dictionary<string, object> root, string key)
-            => root != null && root.TryGetValue(key, out object value) && value != null ? value.ToString() : null;
-
-        private static double? Number(Dictionary<string, object> root, string key)
-        {
-            if (root == null || !root.TryGetValue(key, out object value) || value == null) return null;
-            if (value is double d) return d;
-            if (value is int i) return i;
-            if (value is decimal m) return (double)m;
-            return double.TryParse(value.ToString(), System.Globalization.NumberStyles.Float,
-                                   System.Globalization.CultureInfo.InvariantCulture, out double parsed) ? (double?)parsed : null;
         }
     }
 }

@@ -259,12 +259,12 @@ namespace ZalneLor
             return null;
         }
 
-        private static string Text(System.Collections.Generic.Dictionary<string, object> root, string key)
+        internal static string Text(System.Collections.Generic.Dictionary<string, object> root, string key)
             => root != null && root.TryGetValue(key, out object value) && value != null ? value.ToString() : null;
 
         // JSON numbers may arrive as double, int or decimal, or as text, so every
         // numeric read goes through the real type rather than a cast.
-        private static double? Number(System.Collections.Generic.Dictionary<string, object> root, string key)
+        internal static double? Number(System.Collections.Generic.Dictionary<string, object> root, string key)
         {
             if (root == null || !root.TryGetValue(key, out object value) || value == null) return null;
             if (value is double d) return d;

@@ -37,7 +37,7 @@ namespace ZalneLor.Tests
             NoahRig.Noah("install");
             Assert.Equal(0, NoahRig.Module("/register"));
             Assert.Equal(0, NoahRig.Module("/register"));
-            Assert.Equal(new[] { "CyvoVia " + Path.Combine(AdapterRig.Bin, "ZalneLor.exe") }, Modules());
+            Assert.Equal(new[] { "CyvoVia " + NoahRig.ModuleExe }, Modules());
 
             Assert.Equal(0, NoahRig.Module("/unregister"));
             Assert.Empty(Modules());

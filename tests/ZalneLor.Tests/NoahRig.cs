@@ -16,8 +16,9 @@ namespace ZalneLor.Tests
     /// </summary>
     public sealed class NoahRig : IDisposable
     {
-        static readonly string NoahFolder = Path.GetFullPath(Path.Combine(AdapterRig.Bin, "../../../../../stubs/Noah/Noah4/bin",
-            new DirectoryInfo(AdapterRig.Bin).Parent.Name, "net48"));
+        static readonly string NoahFolder = BuiltFolder("stubs/Noah/Noah4");
+        /// <summary>The module as built, with the UI Automation stand-ins beside it.</summary>
+        public static readonly string ModuleExe = Path.Combine(BuiltFolder("004_ZalneLor"), "ZalneLor.exe");
         static readonly string LogFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BelvaDex", "Logs", "ZalneLor.log");
         public static readonly string SettingsFile = Path.Combine(AdapterRig.AppsFolder, "ZalneLor", "settings.ini");
         readonly long _logStart;
@@ -41,7 +42,10 @@ namespace ZalneLor.Tests
 
         public static int Noah(string arguments) => Run(Path.Combine(NoahFolder, "Noah.exe"), arguments);
 
-        public static int Module(string arguments) => Run(Path.Combine(AdapterRig.Bin, "ZalneLor.exe"), arguments);
+        public static int Module(string arguments) => Run(ModuleExe, arguments);
+
+        static string BuiltFolder(string project) => Path.GetFullPath(Path.Combine(AdapterRig.Bin, "../../../../..", project, "bin",
+            new DirectoryInfo(AdapterRig.Bin).Parent.Name, "net48"));
 
         static int Run(string exe, string arguments)
         {

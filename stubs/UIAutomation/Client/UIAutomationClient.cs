@@ -61,6 +61,11 @@ namespace System.Windows.Automation
 
         public int[] GetRuntimeId() => new[] { 42, 0 };
 
+        public static bool operator ==(AutomationElement left, AutomationElement right) => ReferenceEquals(left, right);
+        public static bool operator !=(AutomationElement left, AutomationElement right) => !ReferenceEquals(left, right);
+        public override bool Equals(object obj) => ReferenceEquals(this, obj);
+        public override int GetHashCode() => 42;
+
         public struct AutomationElementInformation
         {
             internal AutomationElementInformation(string name, bool isEnabled)
