@@ -12,7 +12,7 @@ static class MsEdgeWebView2
         var arguments = args.ToList();
         if (Environment.UserName == "root")
             arguments.Insert(0, "--no-sandbox"); // chromium refuses to run as root inside its sandbox
-        var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("CHROMIUM") ?? "chromium",
+        var start = new ProcessStartInfo("chromium",
             string.Join(" ", arguments.Select(a => "\"" + a.Replace("\"", "\\\"") + "\"")))
         { UseShellExecute = false, RedirectStandardError = true };
         using (var browser = Process.Start(start))
