@@ -15,6 +15,7 @@ namespace BRINENOR
     {
         public static volatile AudioTympCtrl.Audiometer Audiometer;
         static volatile bool InitBusy;
+        static readonly object InitLock = new object();
 
 
         //-------------------Initialisation-----------------
@@ -23,10 +24,14 @@ namespace BRINENOR
         {
             bool RetVal = false;
 
-            // Callers wait while another Init is running.
-            while (InitBusy) //wait until previous init attempt is complete
-                Thread.Sleep(100);
-            InitBusy = true;
+            // Callers wait while another Init is running. The check and the set are made under
+            // one lock, so two callers cannot both pass.
+            lock (InitLock)
+            {
+                while (InitBusy) //wait until previous init attempt is complete
+                    Thread.Sleep(100);
+                InitBusy = true;
+            }
 
             try
             {
@@ -76,6 +81,7 @@ namespace BRINENOR
                 {
                     aProcess.Kill();
                 }
+                aProcess.Dispose();
             }
             Thread.Sleep(200);
 
@@ -88,6 +94,7 @@ namespace BRINENOR
                 {
                     aProcess.Kill();
                 }
+                aProcess.Dispose();
             }
             Thread.Sleep(300);
         }
@@ -126,8 +133,10 @@ namespace BRINENOR
                     xLangName = xLang;
                     xLangName = xLangName.Replace("\"", "");
                     // Quotes are stripped first. Entries beginning with '$' or '#' are dropped,
-                    // and one named list is excluded. An empty entry throws here and ends up as an
-                    // error entry.
+                    // and one named list is excluded. An empty entry, e.g. after a trailing comma,
+                    // is skipped.
+                    if (xLangName.Length == 0)
+                        continue;
                     x22 = xLangName[0];
                     if ((x22 != x15) && (x22 != x16))
                     {
@@ -147,15 +156,19 @@ namespace BRINENOR
         }
 
 
-        public static void SpeechLanguage(String SpeechLanguage) 
+        /// <summary>
+        /// Returns false when the language could not be set, e.g. with no audiometer.
+        /// </summary>
+        public static bool SpeechLanguage(String SpeechLanguage) 
         {
             try
             {
                 Audiometer.SpeechLanguage = SpeechLanguage;
+                return true;
             }
             catch (Exception e)
             {
-
+                return false;
             }
         }
 
@@ -185,21 +198,25 @@ namespace BRINENOR
             return retval;
         }
 
-        public static void SpeechCategory(String SpeechCategory)
+        /// <summary>
+        /// Returns false when the category could not be set, e.g. with no audiometer.
+        /// </summary>
+        public static bool SpeechCategory(String SpeechCategory)
         {
             try
             {
                 Audiometer.SpeechCategory = SpeechCategory;
+                return true;
             }
             catch (Exception e)
             {
-
+                return false;
             }
         }
 
         /// <summary>
-        /// Items are kept exactly as delivered, quotes included. On error the list is returned
-        /// partial or empty, with no error entry.
+        /// Items are kept exactly as delivered, quotes included. Errors are reported as an
+        /// "*error* " entry, as in the other lists.
         /// </summary>
         public static List<string> SpeechItemList()
         {
@@ -219,7 +236,7 @@ namespace BRINENOR
             }
             catch (Exception e)
             {
-
+                retval.Add("*error* " + e.Message);
             }
             return retval;
         }

@@ -275,8 +275,8 @@ namespace CrossCheckCS
 
 
             // Waits at least tone duration plus margin after recording starts. For example, 400 +
-            // 100 gives at least 500 ms. It also waits while the left tone is still active.
-            while ((audiometer.PureToneLeftActive == true) || (stopwatch.ElapsedMilliseconds < (pure_tone_ms + wait_margin)))   // wait so that all sounds are over
+            // 100 gives at least 500 ms. It also waits while the left or right tone is still active.
+            while ((audiometer.PureToneLeftActive == true) || (audiometer.PureToneRightActive == true) || (stopwatch.ElapsedMilliseconds < (pure_tone_ms + wait_margin)))   // wait so that all sounds are over
             {
                 Thread.Sleep(50);
             }
@@ -302,7 +302,7 @@ namespace CrossCheckCS
         /// <summary>
         /// Runs every table frequency in order. Result index equals the low-table index, then low
         /// count plus the high-table index. Capture is switched off during the run and restored at
-        /// the end.
+        /// the end, also when a measurement throws.
         /// </summary>
         public List<KW_CrossCheckResult> RunAllFrequencies(AudioTympCtrl.Audiometer audiometer, KW_Side side, Action<string> UpdateProgress)
         {
@@ -314,72 +314,43 @@ namespace CrossCheckCS
             audiometer.AudioCaptureLeftActive = false;
             audiometer.AudioCaptureRightActive = false;
 
-            m_progress = 0;
-            m_current_frequency_hz = 0;
-            m_current_play_side = side.play == SIDE_LEFT ? "Left" : "Right";
-            m_current_record_side = side.record == SIDE_LEFT ? "Left" : "Right";
-            m_current_reason = "";
-            m_current_result = "";
-            // Progress step example: 11 low frequencies give about 9.09 % each. With 6 high
-            // frequencies added, 17 give about 5.88 % each.
-            int total_test_frequencies = _low_frequencies.Count() + (this.IsHF_CyvoVia() ? _high_frequencies.Count() : 0);
-            double progress_increment = 100.0 / total_test_frequencies;
-            double progress = 0;
-            List<KW_CrossCheckResult> results = new List<KW_CrossCheckResult>();
-            // The device is told which side will record before any tone is played.
-            this.GeniallyAdviseRecordingSide(side.record);
-
-            for (int i = 0; i != _low_frequencies.Count(); ++i)
+            try
             {
-                m_current_frequency_hz = _low_frequencies[i];
-                results.Add(RunCrossCheck(audiometer, side, _low_frequencies[i], LowFreqHL()[i], _pure_tone_ms, _wait_margin_ms));
-                // if the measurement fails because of a recoverable cause do it a few more times
-                if (DidMeasurementFailForRecoverableReason(results[i]))
-                {
-                    // Retries use the slow timing plus an extra that grows with each attempt.
-                    // Retry 0 adds 0 ms; retry 4 adds 200 ms, giving a 1200 ms tone and a 400 ms
-                    // margin. The loop stops early once the result no longer looks recoverable.
-                    // Each retry replaces the stored result, so only the last attempt is kept.
-                    int num_repeat_attempts = GetNumMeasurementRetries(results[i]);
-                    for (int repeat = 0; (repeat != num_repeat_attempts) && DidMeasurementFailForRecoverableReason(results[i]); ++repeat)
-                    {
-                        int add_ms = repeat * m_failed_measurement_extra_time_ms;
-                        results[i] = RunCrossCheck(audiometer, side, _low_frequencies[i], LowFreqHL()[i], _pure_tone_slow_ms + add_ms, _wait_margin_slow_ms + add_ms);
-                    }
-                }
-                progress += progress_increment;
-                m_progress = Convert.ToInt32(progress);
-                if (UpdateProgress != null)
-                {
-                    UpdateProgress("Progress: \t"      + m_progress.ToString() + 
-                                    " %\nFrequency: \t" + m_current_frequency_hz.ToString() + 
-                                    " Hz\nPlaying on: \t" + m_current_play_side +     
-                                    "\nRecording on: \t" + m_current_record_side + 
-                                    "\n\n" + (m_current_result.Equals("Pass") ? "Pass" :  m_current_reason));
-                }
+                m_progress = 0;
+                m_current_frequency_hz = 0;
+                m_current_play_side = side.play == SIDE_LEFT ? "Left" : "Right";
+                m_current_record_side = side.record == SIDE_LEFT ? "Left" : "Right";
+                m_current_reason = "";
+                m_current_result = "";
+                // Progress step example: 11 low frequencies give about 9.09 % each. With 6 high
+                // frequencies added, 17 give about 5.88 % each.
+                int total_test_frequencies = _low_frequencies.Count() + (this.IsHF_CyvoVia() ? _high_frequencies.Count() : 0);
+                double progress_increment = 100.0 / total_test_frequencies;
+                double progress = 0;
+                List<KW_CrossCheckResult> results = new List<KW_CrossCheckResult>();
+                // The device is told which side will record before any tone is played.
+                this.GeniallyAdviseRecordingSide(side.record);
 
-            }
-
-            if (IsHF_CyvoVia())
-            {
-                for (int i = 0; i != _high_frequencies.Count(); ++i)
+                for (int i = 0; i != _low_frequencies.Count(); ++i)
                 {
-                    m_current_frequency_hz = _high_frequencies[i];
-                    results.Add(RunCrossCheck(audiometer, side, _high_frequencies[i], HighFreqHL()[i], _pure_tone_ms, _wait_margin_ms));
+                    m_current_frequency_hz = _low_frequencies[i];
+                    results.Add(RunCrossCheck(audiometer, side, _low_frequencies[i], LowFreqHL()[i], _pure_tone_ms, _wait_margin_ms));
                     // if the measurement fails because of a recoverable cause do it a few more times
-                    if (DidMeasurementFailForRecoverableReason(results[i + _low_frequencies.Count()]))
+                    if (DidMeasurementFailForRecoverableReason(results[i]))
                     {
-                        int num_repeat_attempts = GetNumMeasurementRetries(results[i + _low_frequencies.Count()]);
-                        for (int repeat = 0; (repeat != num_repeat_attempts) && DidMeasurementFailForRecoverableReason(results[i + _low_frequencies.Count()]); ++repeat)
+                        // Retries use the slow timing plus an extra that grows with each attempt.
+                        // Retry 0 adds 0 ms; retry 4 adds 200 ms, giving a 1200 ms tone and a 400 ms
+                        // margin. The loop stops early once the result no longer looks recoverable.
+                        // Each retry replaces the stored result, so only the last attempt is kept.
+                        int num_repeat_attempts = GetNumMeasurementRetries(results[i]);
+                        for (int repeat = 0; (repeat != num_repeat_attempts) && DidMeasurementFailForRecoverableReason(results[i]); ++repeat)
                         {
                             int add_ms = repeat * m_failed_measurement_extra_time_ms;
-                            results[i + _low_frequencies.Count()] = RunCrossCheck(audiometer, side, _high_frequencies[i], HighFreqHL()[i], _pure_tone_slow_ms + add_ms, _wait_margin_slow_ms + add_ms);
+                            results[i] = RunCrossCheck(audiometer, side, _low_frequencies[i], LowFreqHL()[i], _pure_tone_slow_ms + add_ms, _wait_margin_slow_ms + add_ms);
                         }
                     }
-
                     progress += progress_increment;
                     m_progress = Convert.ToInt32(progress);
-
                     if (UpdateProgress != null)
                     {
                         UpdateProgress("Progress: \t"      + m_progress.ToString() + 
@@ -390,15 +361,48 @@ namespace CrossCheckCS
                     }
 
                 }
+
+                if (IsHF_CyvoVia())
+                {
+                    for (int i = 0; i != _high_frequencies.Count(); ++i)
+                    {
+                        m_current_frequency_hz = _high_frequencies[i];
+                        results.Add(RunCrossCheck(audiometer, side, _high_frequencies[i], HighFreqHL()[i], _pure_tone_ms, _wait_margin_ms));
+                        // if the measurement fails because of a recoverable cause do it a few more times
+                        if (DidMeasurementFailForRecoverableReason(results[i + _low_frequencies.Count()]))
+                        {
+                            int num_repeat_attempts = GetNumMeasurementRetries(results[i + _low_frequencies.Count()]);
+                            for (int repeat = 0; (repeat != num_repeat_attempts) && DidMeasurementFailForRecoverableReason(results[i + _low_frequencies.Count()]); ++repeat)
+                            {
+                                int add_ms = repeat * m_failed_measurement_extra_time_ms;
+                                results[i + _low_frequencies.Count()] = RunCrossCheck(audiometer, side, _high_frequencies[i], HighFreqHL()[i], _pure_tone_slow_ms + add_ms, _wait_margin_slow_ms + add_ms);
+                            }
+                        }
+
+                        progress += progress_increment;
+                        m_progress = Convert.ToInt32(progress);
+
+                        if (UpdateProgress != null)
+                        {
+                            UpdateProgress("Progress: \t"      + m_progress.ToString() + 
+                                            " %\nFrequency: \t" + m_current_frequency_hz.ToString() + 
+                                            " Hz\nPlaying on: \t" + m_current_play_side +     
+                                            "\nRecording on: \t" + m_current_record_side + 
+                                            "\n\n" + (m_current_result.Equals("Pass") ? "Pass" :  m_current_reason));
+                        }
+
+                    }
+                }
+
+                m_current_frequency_hz = 0;
+                return results;
             }
-
-            m_current_frequency_hz = 0;
-
-            // restore audiometer capture state
-            audiometer.AudioCaptureLeftActive = cap_left;
-            audiometer.AudioCaptureRightActive = cap_right;
-
-            return results;
+            finally
+            {
+                // restore audiometer capture state
+                audiometer.AudioCaptureLeftActive = cap_left;
+                audiometer.AudioCaptureRightActive = cap_right;
+            }
         }
 
 
