@@ -30,13 +30,13 @@ namespace KWCrossCheckWizard
         public static string Current { get; internal set; }
 
         /// <summary>
-        /// If a directory two levels above the base directory exists, the debug data path is used,
+        /// If the debug data folder two levels above the base directory exists, it is used,
         /// otherwise the base directory.
         /// </summary>
         public static string PDF_FOLDER()
         {
             // Debug path
-            if (System.IO.Directory.Exists(AppDomain.CurrentDomain.BaseDirectory + "..\\..\\"))
+            if (System.IO.Directory.Exists(AppDomain.CurrentDomain.BaseDirectory + "..\\..\\" + "Data\\Apps\\CyvoVia\\X-check_tests\\"))
                 return AppDomain.CurrentDomain.BaseDirectory + "..\\..\\" + "Data\\Apps\\CyvoVia\\X-check_tests\\";
             else // release path
                 return AppDomain.CurrentDomain.BaseDirectory + "\\";

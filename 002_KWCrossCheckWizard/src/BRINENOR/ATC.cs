@@ -10,6 +10,7 @@ namespace BRINENOR
     {
         public static volatile AudioTympCtrl.Audiometer Audiometer;
         private static volatile bool InitBusy;
+        private static readonly object InitLock = new object();
 
         /// <summary>
         /// Returns true when the audiometer is already created or was created now; any exception
@@ -19,12 +20,15 @@ namespace BRINENOR
         {
             bool initialised = false;
             // Polls every 100 ms until no other caller is inside Init. Checking and setting
-            // InitBusy are separate steps, so two callers can both pass.
-            while (InitBusy)
+            // InitBusy are done under one lock, so two callers cannot both pass.
+            lock (InitLock)
             {
-                Thread.Sleep(100);
+                while (InitBusy)
+                {
+                    Thread.Sleep(100);
+                }
+                InitBusy = true;
             }
-            InitBusy = true;
             try
             {
                 if (Audiometer == null)
@@ -57,6 +61,7 @@ namespace BRINENOR
                 {
                     process.Kill();
                 }
+                process.Dispose();
             }
             Thread.Sleep(200);
             foreach (Process process in Process.GetProcesses())
@@ -65,6 +70,7 @@ namespace BRINENOR
                 {
                     process.Kill();
                 }
+                process.Dispose();
             }
             Thread.Sleep(300);
         }
@@ -98,8 +104,11 @@ namespace BRINENOR
                 foreach (string entry in list.Split(','))
                 {
                     string language = entry.Replace("\"", "");
-                    // An empty entry throws here, which ends the loop and adds an "*error*" item
-                    // to what was already collected.
+                    // An empty entry, e.g. after a trailing separator, is skipped.
+                    if (language.Length == 0)
+                    {
+                        continue;
+                    }
                     char first = language[0];
                     if (first != dollar && first != hash && language != "Zulu word list read by a man [SD zul ZA M2]")
                     {
@@ -116,14 +125,19 @@ namespace BRINENOR
             return languages;
         }
 
-        public static void SpeechLanguage(string SpeechLanguage)
+        /// <summary>
+        /// Returns false when the language could not be set, e.g. with no audiometer.
+        /// </summary>
+        public static bool SpeechLanguage(string SpeechLanguage)
         {
             try
             {
                 Audiometer.SpeechLanguage = SpeechLanguage;
+                return true;
             }
             catch (Exception)
             {
+                return false;
             }
         }
 
@@ -145,14 +159,19 @@ namespace BRINENOR
             return categories;
         }
 
-        public static void SpeechCategory(string SpeechCategory)
+        /// <summary>
+        /// Returns false when the category could not be set, e.g. with no audiometer.
+        /// </summary>
+        public static bool SpeechCategory(string SpeechCategory)
         {
             try
             {
                 Audiometer.SpeechCategory = SpeechCategory;
+                return true;
             }
             catch (Exception)
             {
+                return false;
             }
         }
 
@@ -167,8 +186,9 @@ namespace BRINENOR
                     items.Add(entry);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                items.Add("*error* " + ex.Message);
             }
             return items;
         }

@@ -195,8 +195,8 @@ namespace KWCrossCheckWizard.View
                         throw ex;
                     }
                 }
-                // Results are appended from the worker thread while the UI thread may read
-                // m_results, so nothing here guards against concurrent access.
+                // Results are appended from the worker thread; the UI thread reads m_results only
+                // once the worker is no longer busy (ProgressTimerTick).
                 m_results.AddRange(results);
             }
             catch (KW_CrossCheckException ex)
@@ -235,8 +235,9 @@ namespace KWCrossCheckWizard.View
                 }
 
                 // The tick is the only place a finished run is noticed; the worker itself never
-                // reports completion, so the timer must keep running until progress reaches 100.
-                if (kwCrossCheck.m_progress >= 100)
+                // reports completion, so the timer must keep running until progress reaches 100
+                // and the worker has appended its results.
+                if (kwCrossCheck.m_progress >= 100 && !WorkerIsBusy())
                 {
                     TestCompleted();
                 }
@@ -402,7 +403,6 @@ namespace KWCrossCheckWizard.View
                             m_current_playside = KW_CrossCheck.SIDE_RIGHT;
                             retestActions(KW_CrossCheck.PlayR_RecordL);
                         }
-                        TestCompletedActions();
                     }
                 }
             }
