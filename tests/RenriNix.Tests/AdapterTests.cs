@@ -106,6 +106,42 @@ namespace RenriNix.Tests
             Assert.False(File.Exists(Path.Combine(folder, "result.json")));
         }
 
+        [Fact]
+        public void AWaitWhoseCallerIsGoneWithdrawsTheHandOff()
+        {
+            string gone = _rig.NewExchangeFolder(null);
+            Directory.Delete(gone);
+            Directory.CreateDirectory(AdapterPaths.FiledDocumentsOutbox);
+            string drop = Path.Combine(AdapterPaths.FiledDocumentsOutbox, "testrequest-REQ-gone-1.geodrop");
+            File.WriteAllText(drop, "");
+            OpenRequestRegistry.Write(new OpenRequest
+            {
+                RequestId = "REQ-gone", ExchangeFolder = gone, SourceSystem = "clinic-a", RecordId = "ABCDEF0123456789ABCDEF0123456789",
+                OpenedUtc = DateTime.UtcNow, State = "received", PatientDropFileName = Path.GetFileName(drop), PatientIndex = "P.9"
+            });
+            // A copy with no BelvaDex beside it or running: nobody can sign in.
+            string alone = Path.Combine(_rig.NewExchangeFolder(null), "RenriNix.exe");
+            File.Copy(Path.Combine(AdapterRig.Bin, "RenriNix.exe"), alone);
+
+            Assert.Equal(1, AdapterRig.Run(alone, "/await REQ-gone"));
+            Assert.False(File.Exists(drop));
+            Assert.Null(OpenRequestRegistry.Read());
+        }
+
+        [Fact]
+        public void ADropStaysRefusedWhileItsReasonFileIsHeld()
+        {
+            string refused = Path.Combine(AdapterPaths.FiledDocumentsOutbox, "CouldNotImport", "testrequest-REQ-held-1.geodrop");
+            Directory.CreateDirectory(Path.GetDirectoryName(refused));
+            File.WriteAllText(refused, "");
+            using (new FileStream(refused + ".reason.txt", FileMode.Create, FileAccess.Write, FileShare.None))
+            {
+                Assert.True(PatientDrop.WasRefused(Path.Combine(AdapterPaths.FiledDocumentsOutbox, Path.GetFileName(refused)), out string message));
+                Assert.StartsWith("BelvaDex refused the patient.", message);
+            }
+            AdapterRig.DeleteIfThere(refused + ".reason.txt");
+        }
+
         string OpenRequestInProgress(string requestId)
         {
             string folder = _rig.NewExchangeFolder(AdapterRig.Request(requestId, "P.9"));

@@ -364,6 +364,7 @@ namespace RenriNix
                 {
                     // Nobody signed in, or the caller is gone for good: the Patient is
                     // useless either way, and the registry must not outlive its purpose.
+                    WithdrawDrop(existing);
                     Close(existing, RequestState.Failed,
                         "Nobody signed in to BelvaDex within " + SignInWaitMinutes + " minutes; the request was closed.");
                     return 1;

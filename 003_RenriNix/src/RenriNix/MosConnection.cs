@@ -103,7 +103,12 @@ namespace RenriNix
         {
             try
             {
-                return Process.GetProcessesByName("BelvaDex").Length > 0;
+                Process[] running = Process.GetProcessesByName("BelvaDex");
+                foreach (Process process in running)
+                {
+                    process.Dispose();
+                }
+                return running.Length > 0;
             }
             catch
             {
@@ -191,10 +196,12 @@ namespace RenriNix
         {
             try
             {
-                // Each Process is disposed whether or not its path could be read.
-                foreach (Process candidate in Process.GetProcessesByName("BelvaDex"))
+                // Every Process is disposed in the finally, whether or not its path could be read
+                // and also after the one whose path is returned.
+                Process[] running = Process.GetProcessesByName("BelvaDex");
+                try
                 {
-                    using (candidate)
+                    foreach (Process candidate in running)
                     {
                         try
                         {
@@ -209,6 +216,13 @@ namespace RenriNix
                             // Reading the path can be refused for a process owned by
                             // another user. Fall through to the folder search.
                         }
+                    }
+                }
+                finally
+                {
+                    foreach (Process candidate in running)
+                    {
+                        candidate.Dispose();
                     }
                 }
             }

@@ -86,8 +86,7 @@ namespace RenriNix
 
             text.Append("[FiledDocument]\n");
             text.Append("RootObjectType=otPatient\n");
-            // The source system is written as given, without OneLine, unlike the patient fields.
-            text.Append("FolderPath=").Append(request.SourceSystem).Append('\n');
+            text.Append("FolderPath=").Append(OneLine(request.SourceSystem)).Append('\n');
             text.Append("FolderId=").Append(folderId).Append('\n');
             text.Append("RecordFormGuid=").Append(PatientFormKey).Append('\n');
             text.Append("RecordObjectType=otPatient\n");
@@ -250,9 +249,16 @@ namespace RenriNix
                 // non-empty reason appears.
                 for (int attempt = 0; attempt < 10 && reason.Length == 0; attempt++)
                 {
-                    if (File.Exists(reasonFile))
+                    try
                     {
-                        reason = File.ReadAllText(reasonFile).Trim();
+                        if (File.Exists(reasonFile))
+                        {
+                            reason = File.ReadAllText(reasonFile).Trim();
+                        }
+                    }
+                    catch (IOException)
+                    {
+                        // Still held by BelvaDex: read again below; the drop is refused either way.
                     }
 
                     if (reason.Length == 0)

@@ -312,12 +312,12 @@ namespace RenriNix
 
             if (value is long number64)
             {
-                // The cast wraps around for values outside the int range, so such a value never
-                // equals 1 by accident only if the wrapped result also differs.
-                return (int)number64;
+                // A value outside the int range is no int, rather than wrapped around into one.
+                return number64 >= int.MinValue && number64 <= int.MaxValue ? (int)number64 : (int?)null;
             }
 
-            if (value is decimal decimalNumber && decimal.Truncate(decimalNumber) == decimalNumber)
+            if (value is decimal decimalNumber && decimal.Truncate(decimalNumber) == decimalNumber
+                && decimalNumber >= int.MinValue && decimalNumber <= int.MaxValue)
             {
                 return (int)decimalNumber;
             }

@@ -166,11 +166,17 @@ namespace ZalneLor
                 }
             }
 
-            // The raw curve is not checked against the pressure count. A length difference there
-            // is absorbed by the pairing below, which stops at the shorter list.
             if (pressures.Count == 0 || chosen.Count == 0)
             {
                 refusal = "The " + sideName + " ear has no tympanogram trace.";
+                return null;
+            }
+
+            // The raw curve must line up with the pressures too, or it is refused.
+            if (chosen.Count != pressures.Count)
+            {
+                refusal = "The " + sideName + " ear's tympanogram has " + chosen.Count + " admittance values against "
+                    + pressures.Count + " pressures.";
                 return null;
             }
 
@@ -186,8 +192,7 @@ namespace ZalneLor
                 CurveIsCompensated = curveIsCompensated
             };
 
-            // Points pair by index and stop at the shorter list. For example, 5 pressures and 4
-            // admittances give 4 points.
+            // Points pair by index; both lists have the same length here.
             int shared = Math.Min(pressures.Count, chosen.Count);
             for (int i = 0; i < shared; i++)
             {
