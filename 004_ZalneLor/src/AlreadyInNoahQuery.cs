@@ -41,8 +41,7 @@ namespace ZalneLor
             if (!NoahUserInterface.IsNoahRunning())
             {
                 AppLog.Info("AlreadyInNoahQuery: NOAH is not open, so what it already holds is unknown. Every test will be offered.");
-                WriteAnswer(resultPath, false, null, "NOAH is not open.");
-                return 0;
+                return WriteAnswer(resultPath, false, null, "NOAH is not open.") ? 0 : 1;
             }
 
             try
@@ -53,8 +52,7 @@ namespace ZalneLor
                     if (!noah.Connect(out stage))
                     {
                         AppLog.Info("AlreadyInNoahQuery: could not ask NOAH (" + stage + "). Every test will be offered.");
-                        WriteAnswer(resultPath, false, null, stage);
-                        return 0;
+                        return WriteAnswer(resultPath, false, null, stage) ? 0 : 1;
                     }
                     try
                     {
@@ -66,8 +64,7 @@ namespace ZalneLor
                             AppLog.Info("AlreadyInNoahQuery: NOAH has a different patient open, so what it holds" +
                                         " for this record cannot be read. Every test will be offered rather than" +
                                         " risk hiding one.");
-                            WriteAnswer(resultPath, false, null, "NOAH has a different patient open.");
-                            return 0;
+                            return WriteAnswer(resultPath, false, null, "NOAH has a different patient open.") ? 0 : 1;
                         }
 
                         HashSet<string> noteIds = noah.GetNoteIdsAlreadyInNoah();
@@ -77,13 +74,11 @@ namespace ZalneLor
                         {
                             AppLog.Info("AlreadyInNoahQuery: what NOAH holds could not be read, so it is" +
                                         " answered as unknown and nothing is sent by itself.");
-                            WriteAnswer(resultPath, false, null, "What NOAH holds could not be read.");
-                            return 0;
+                            return WriteAnswer(resultPath, false, null, "What NOAH holds could not be read.") ? 0 : 1;
                         }
                         // known=true with an empty set is a real answer: NOAH holds no notes for
                         // this patient.
-                        WriteAnswer(resultPath, true, noteIds, null);
-                        return 0;
+                        return WriteAnswer(resultPath, true, noteIds, null) ? 0 : 1;
                     }
                     finally
                     {
@@ -127,7 +122,8 @@ namespace ZalneLor
         }
 
         // Writes the answer through a temporary file; known=false is written with no note ids.
-        static void WriteAnswer(string resultPath, bool known, IEnumerable<string> noteIds, string reason)
+        // Returns false when no answer file could be written.
+        static bool WriteAnswer(string resultPath, bool known, IEnumerable<string> noteIds, string reason)
         {
             try
             {
@@ -173,11 +169,13 @@ namespace ZalneLor
                 // first. Between the two steps, no result file exists.
                 File.Move(tmp, resultPath);
                 AppLog.Info(string.Format(CultureInfo.InvariantCulture, "AlreadyInNoahQuery: answered - known={0}.", known));
+                return true;
             }
             catch (Exception ex)
             {
-                // A failed write is only logged, so the caller's return code does not reflect it.
+                // A failed write is logged and returned, so the caller's return code reflects it.
                 AppLog.Error("AlreadyInNoahQuery: the answer could not be written", ex);
+                return false;
             }
         }
 

@@ -74,10 +74,9 @@ namespace ZalneLor
         /// <summary>True if BelvaDex answers on its API.</summary>
         public bool IsRunning()
         {
-            // The port from the file is cached on first successful read and reused afterwards; if
-            // BelvaDex restarts on another port, calls keep using the old one until the cached
-            // value is replaced by a later DiscoverPort.
-            int port = _cachedPort > 0 ? _cachedPort : DiscoverPort();
+            // The port file is read on every check, so a BelvaDex restarted on another port is
+            // followed; the later requests use the port cached here.
+            int port = DiscoverPort();
             if (port == 0)
             {
                 return false;
@@ -99,7 +98,12 @@ namespace ZalneLor
         {
             try
             {
-                return Process.GetProcessesByName("BelvaDex").Length > 0;
+                Process[] running = Process.GetProcessesByName("BelvaDex");
+                foreach (Process process in running)
+                {
+                    process.Dispose();
+                }
+                return running.Length > 0;
             }
             catch
             {
@@ -201,11 +205,12 @@ namespace ZalneLor
 
             try
             {
-                // Each Process is disposed by the using block, including the one whose path is
-                // returned.
-                foreach (Process process in Process.GetProcessesByName("BelvaDex"))
+                // Every Process is disposed in the finally, including those after the one whose
+                // path is returned.
+                Process[] running = Process.GetProcessesByName("BelvaDex");
+                try
                 {
-                    using (process)
+                    foreach (Process process in running)
                     {
                         try
                         {
@@ -219,6 +224,13 @@ namespace ZalneLor
                         {
                             // Access to another process's module is not always allowed.
                         }
+                    }
+                }
+                finally
+                {
+                    foreach (Process process in running)
+                    {
+                        process.Dispose();
                     }
                 }
             }

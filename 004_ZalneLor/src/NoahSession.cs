@@ -471,7 +471,7 @@ namespace ZalneLor
         {
             // The NoteId keys compare case-insensitively, in line with the set built from them.
             var parts = new Dictionary<string, NotePartsInNoah>(StringComparer.OrdinalIgnoreCase);
-            if (!_connected) return parts;
+            if (!_connected) return null;
 
             try
             {

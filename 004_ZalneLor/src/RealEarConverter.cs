@@ -432,10 +432,12 @@ namespace ZalneLor
             };
 
             // When the curve and the frequency list differ in length, the extra entries are
-            // ignored. A null value skips its band but keeps the indices aligned.
+            // ignored. A null value skips its band but keeps the indices aligned, and so does a
+            // band with neither a measured input nor a stimulus level.
             for (int index = 0; index < values.Count && index < bandFrequencies.Length; index++)
             {
-                if (!values[index].HasValue)
+                if (!values[index].HasValue || (!stimulusLevel.HasValue
+                    && !(measuredInput != null && index < measuredInput.Count && measuredInput[index].HasValue)))
                 {
                     continue;
                 }

@@ -126,6 +126,14 @@ namespace ZalneLor
                 return null;
             }
 
+            // The uncompensated trace must line up with the pressures too, or it is refused.
+            if (admittance.Count != pressures.Count)
+            {
+                refusal = "The " + sideName + " ear's tympanogram has " + admittance.Count + " admittance values against "
+                    + pressures.Count + " pressures.";
+                return null;
+            }
+
             double? probe = NullableNumber(side, "probe_hz");
 
             var export = new TympanogramExport
@@ -136,8 +144,7 @@ namespace ZalneLor
                 CurveIsCompensated = isCompensated
             };
 
-            // The uncompensated trace need not match the pressures in length; the shorter sets the
-            // count, so 100 pressures and 98 admittance values give 98 points.
+            // Both lists have the same length here.
             int count = Math.Min(pressures.Count, admittance.Count);
             for (int i = 0; i < count; i++)
             {

@@ -38,6 +38,23 @@ namespace ZalneLor.Tests
         }
 
         [Fact]
+        public void BelvaDexIsFollowedToTheNewPortItTakesWhenStartedAgain()
+        {
+            var mos = new MosClient(new Settings());
+            string problem;
+            using (var belvaDex = new AdapterRig())
+            {
+                belvaDex.StartBelvaDex();
+                Assert.True(mos.EnsureRunning(out problem));
+            }
+            using (var belvaDex = new AdapterRig())
+            {
+                belvaDex.StartBelvaDex();
+                Assert.True(mos.EnsureRunning(out problem), problem);
+            }
+        }
+
+        [Fact]
         public void SettingsAreWrittenOnFirstRunAndTheOldFormKeyMovesOnce()
         {
             using (new NoahRig())
