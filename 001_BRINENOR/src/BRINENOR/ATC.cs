@@ -68,11 +68,8 @@ namespace BRINENOR
         {
             //----- these 2 processes are started by the sdk but not closed correctly 
             //----- so they must be closed by us
-            string Processnames = "";
-            var aProcesses = Process.GetProcesses();
-            foreach (Process aProcess in aProcesses)
+            foreach (Process aProcess in Process.GetProcesses())
             {
-                Processnames += aProcess.ProcessName + " ; \r\n";
                 if ((aProcess.ProcessName == "CyvoVia controller")
                    || (aProcess.ProcessName == "AUDIOT~2")
                    || (aProcess.ProcessName == "AudioTympCtrl.exe")
@@ -85,11 +82,8 @@ namespace BRINENOR
             }
             Thread.Sleep(200);
 
-            Processnames = "";
-            aProcesses = Process.GetProcesses();
-            foreach (Process aProcess in aProcesses)
+            foreach (Process aProcess in Process.GetProcesses())
             {
-                Processnames += aProcess.ProcessName + " ; \r\n";
                 if (aProcess.ProcessName == "TonedThresholdAudiometryPlugin")
                 {
                     aProcess.Kill();
@@ -118,31 +112,24 @@ namespace BRINENOR
         {
             List<String> retval = new List<String>();
             // Errors are reported as an "*error* " entry in the returned list rather than thrown.
-            string[] xLanguageList = "".Split(',');
-            char x15 = "$"[0];
-            char x16 = "#"[0];
-            char x22;
-            String xLangName;
+            char firstChar;
+            String languageName;
             try
             {
-                xLangName = Audiometer.SpeechLanguageList;
-                xLanguageList = xLangName.Split(',');
-
-                foreach (string xLang in xLanguageList)
+                foreach (string entry in Audiometer.SpeechLanguageList.Split(','))
                 {
-                    xLangName = xLang;
-                    xLangName = xLangName.Replace("\"", "");
+                    languageName = entry.Replace("\"", "");
                     // Quotes are stripped first. Entries beginning with '$' or '#' are dropped,
                     // and one named list is excluded. An empty entry, e.g. after a trailing comma,
                     // is skipped.
-                    if (xLangName.Length == 0)
+                    if (languageName.Length == 0)
                         continue;
-                    x22 = xLangName[0];
-                    if ((x22 != x15) && (x22 != x16))
+                    firstChar = languageName[0];
+                    if ((firstChar != '$') && (firstChar != '#'))
                     {
-                        if (xLangName != "Zulu word list read by a man [BRINENOR zul ZA M2]")
+                        if (languageName != "Zulu word list read by a man [BRINENOR zul ZA M2]")
                         {
-                            retval.Add(xLangName);
+                            retval.Add(languageName);
                         }
                     }
                 }
@@ -176,18 +163,11 @@ namespace BRINENOR
         public static List<string> SpeechCategoryList()
         {
             List<String> retval = new List<String>();
-            string[] l_CategoryList = "".Split(',');
-            String l_CategoryName;
             try
             {
-                l_CategoryName = Audiometer.SpeechCategoryList;
-                l_CategoryList = l_CategoryName.Split(',');
-
-                foreach (string xLang in l_CategoryList)
+                foreach (string entry in Audiometer.SpeechCategoryList.Split(','))
                 {
-                    l_CategoryName = xLang;
-                    l_CategoryName = l_CategoryName.Replace("\"", "");
-                    retval.Add(l_CategoryName);
+                    retval.Add(entry.Replace("\"", ""));
                 }
 
             }
@@ -221,17 +201,11 @@ namespace BRINENOR
         public static List<string> SpeechItemList()
         {
             List<String> retval = new List<String>();
-            string[] l_ItemList = "".Split(',');
-
-            String l_ItemName;
             try
             {
-                l_ItemName = Audiometer.SpeechItemList;
-                l_ItemList = l_ItemName.Split(',');
-                foreach (string xLang in l_ItemList)
+                foreach (string entry in Audiometer.SpeechItemList.Split(','))
                 {
-                    l_ItemName = xLang;
-                    retval.Add(l_ItemName);
+                    retval.Add(entry);
                 }
             }
             catch (Exception e)

@@ -48,30 +48,30 @@ namespace CrossCheckCS
             
             // The separator is detected from the test frequency field alone and then applied to
             // all six numeric fields.
-            char ci = '.'; // an invariant char is the . character
+            char separator = '.'; // an invariant char is the . character
             if (r[2].Contains('.')) // is there a decimal separator in the invariant culture?
-                ci = '.';
+                separator = '.';
             else if (r[2].Contains(','))
-                ci = ',';
+                separator = ',';
 
-            char dl = Convert.ToChar(System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
+            char culture_separator = Convert.ToChar(System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
 
-            r[2] = r[2].Replace(ci, dl);
+            r[2] = r[2].Replace(separator, culture_separator);
             TestFrequency = Convert.ToDouble(r[2]);
 
-            r[3] = r[3].Replace(ci, dl);
+            r[3] = r[3].Replace(separator, culture_separator);
             MeasuredFrequency = Convert.ToDouble(r[3]);
 
-            r[4] = r[4].Replace(ci, dl);
+            r[4] = r[4].Replace(separator, culture_separator);
             CalibratedLevel = Convert.ToDouble(r[4]);
 
-            r[5] = r[5].Replace(ci, dl);
+            r[5] = r[5].Replace(separator, culture_separator);
             MeasuredLevel = Convert.ToDouble(r[5]);
 
-            r[6] = r[6].Replace(ci, dl);
+            r[6] = r[6].Replace(separator, culture_separator);
             MeasuredSNR = Convert.ToDouble(r[6]);
 
-            r[7] = r[7].Replace(ci, dl);
+            r[7] = r[7].Replace(separator, culture_separator);
             AmplitudeDeviation = Convert.ToDouble(r[7]);
 
             Result = r[8];
@@ -82,7 +82,7 @@ namespace CrossCheckCS
 
         public string GetResultString()
         {
-            return "" + "PlaySide=" + PlaySide + ";" +
+            return "PlaySide=" + PlaySide + ";" +
                         "RecordSide=" + RecordSide + ";" +
                         "TestFrequency=" + TestFrequency + "Hz;" +
                         "MeasuredFrequency=" + MeasuredFrequency + "Hz;" +
@@ -257,11 +257,11 @@ namespace CrossCheckCS
             audiometer.PureToneLevel = hearing_level;
 
 
-            if (side.play == 'L')
+            if (side.play == SIDE_LEFT)
             {
                 audiometer.PureToneLeftActive = true;
             }
-            else if (side.play == 'R')
+            else if (side.play == SIDE_RIGHT)
             {
                 audiometer.PureToneRightActive = true;
             }
@@ -329,7 +329,7 @@ namespace CrossCheckCS
                 double progress = 0;
                 List<KW_CrossCheckResult> results = new List<KW_CrossCheckResult>();
                 // The device is told which side will record before any tone is played.
-                this.GeniallyAdviseRecordingSide(side.record);
+                this.GentlyAdviseRecordingSide(side.record);
 
                 for (int i = 0; i != _low_frequencies.Count(); ++i)
                 {
@@ -496,7 +496,7 @@ namespace CrossCheckCS
         }
 
 
-        private void GeniallyAdviseRecordingSide(char side) // indicates that the user should plug in only the microphone on the side but makes it optional so it is a 'gentle' indicator
+        private void GentlyAdviseRecordingSide(char side) // indicates that the user should plug in only the microphone on the side but makes it optional so it is a 'gentle' indicator
         {
             ThrowIfUninitialized();
             var retval = PreSelectRecordingSide(_impl_p, side);
