@@ -49,16 +49,16 @@ namespace KWCrossCheckWizard
                 // Kills any process whose name starts with "audiot", case-insensitive, before
                 // starting a new hidden controller.
                 KillProcess("audiot");
-                string AudioTymCtrl = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + "\\eMoyoDotNet\\eMOYO\\Apps\\AudiometerController\\AudioTympCtrl.exe";
+                string controllerPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + "\\eMoyoDotNet\\eMOYO\\Apps\\AudiometerController\\AudioTympCtrl.exe";
 
                 // The installed controller under Program Files is preferred; otherwise the copy in
                 // the base directory is used.
-                if (!File.Exists(AudioTymCtrl))
+                if (!File.Exists(controllerPath))
                 {
                     // For debug projects, use the audiometer controller copied by project references.
-                    AudioTymCtrl = AppDomain.CurrentDomain.BaseDirectory + "AudioTympCtrl.exe";
+                    controllerPath = AppDomain.CurrentDomain.BaseDirectory + "AudioTympCtrl.exe";
                 }
-                Process.Start(AudioTymCtrl, "HIDDEN");
+                Process.Start(controllerPath, "HIDDEN");
                 
                 kwCrossCheck = new KW_CrossCheck();
             }
@@ -68,21 +68,21 @@ namespace KWCrossCheckWizard
                 // user can act on.
                 if (ex.Message.Contains("Unable to open device handle"))
                 {
-                    Application.Current.Dispatcher.Invoke((Action)(() => {
+                    Application.Current.Dispatcher.Invoke(() => {
                         MessageBox.Show("Unable to connect to the CyvoVia, please check the connection and try again", "Oops, a problem has been detected");
-                    }));
+                    });
                 }
                 else if (ex.Message.Contains("Pa_OpenStream"))
                 {
-                    Application.Current.Dispatcher.Invoke((Action)(() => {
+                    Application.Current.Dispatcher.Invoke(() => {
                         MessageBox.Show("Unable to record Audio from the CyvoVia. This could be caused by other applications using the CyvoVia's audio inputs. Please close these applications and try again", "Oops, a problem has been detected");
-                    }));
+                    });
                 }
                 else
                 {
-                    Application.Current.Dispatcher.Invoke((Action)(() => {
+                    Application.Current.Dispatcher.Invoke(() => {
                         MessageBox.Show(ex.Message, "Error");
-                    }));
+                    });
                 }
                 // Shutdown does not stop the constructor, so the analytics fields below are still
                 // set afterwards.

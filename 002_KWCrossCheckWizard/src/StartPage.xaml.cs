@@ -35,10 +35,10 @@ namespace KWCrossCheckWizard
                 }
                 else
                 {
-                    Application.Current.Dispatcher.Invoke((Action)(() =>
+                    Application.Current.Dispatcher.Invoke(() =>
                     {
                         NavigationService.Navigate(new TestPage(audiometer, kwCrossCheck));
-                    }));
+                    });
                 }
             }
             catch (Exception ex)

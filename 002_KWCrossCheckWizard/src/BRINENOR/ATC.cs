@@ -94,8 +94,6 @@ namespace BRINENOR
         public static List<string> SpeechLanguageList()
         {
             List<string> languages = new List<string>();
-            char dollar = '$';
-            char hash = '#';
             try
             {
                 string list = Audiometer.SpeechLanguageList;
@@ -110,7 +108,7 @@ namespace BRINENOR
                         continue;
                     }
                     char first = language[0];
-                    if (first != dollar && first != hash && language != "Zulu word list read by a man [SD zul ZA M2]")
+                    if (first != '$' && first != '#' && language != "Zulu word list read by a man [SD zul ZA M2]")
                     {
                         languages.Add(language);
                     }

@@ -27,9 +27,9 @@ namespace KWCrossCheckWizard.View
         {
             ClearTable();
             // get all results ordered by left and right
-            CrossCheckTableResults kwctr = new CrossCheckTableResults(kw_results);
-            List<KW_CrossCheckResult> leftResults = kwctr.GetLeftResults();
-            List<KW_CrossCheckResult> rightResults = kwctr.GetRightResults();
+            CrossCheckTableResults tableResults = new CrossCheckTableResults(kw_results);
+            List<KW_CrossCheckResult> leftResults = tableResults.GetLeftResults();
+            List<KW_CrossCheckResult> rightResults = tableResults.GetRightResults();
 
             // create rows and cells
             int size_of_table = 7;
@@ -63,8 +63,8 @@ namespace KWCrossCheckWizard.View
                 for (int j = 0; j != 2; ++j)
                 {
                     // get the indices to the cells that need text
-                    int index_1 = j == 0 ? index_to_text_result_left : index_to_text_result_right;
-                    int index_2 = j == 0 ? index_to_text_result_left_amp : index_to_text_result_right_amp;
+                    int index_result = j == 0 ? index_to_text_result_left : index_to_text_result_right;
+                    int index_amplitude = j == 0 ? index_to_text_result_left_amp : index_to_text_result_right_amp;
                     // j = 0 fills the left ear's cells and j = 1 fills the right ear's cells.
                     KW_CrossCheckResult r = j == 0 ? leftResults[i] : rightResults[i];
 
@@ -91,21 +91,21 @@ namespace KWCrossCheckWizard.View
                     Brush brush = r.Result.Equals("Pass") ? Brushes.Green : Brushes.Red;
                     p1.Foreground = brush;
 
-                    tr.Cells.ElementAt(index_1).Blocks.Add(p1);
+                    tr.Cells.ElementAt(index_result).Blocks.Add(p1);
 
                     // Shows two decimals, so 1.456 becomes "1.46".
-                    tr.Cells.ElementAt(index_2).Blocks.Add(new Paragraph(new Run(string.Format("{0:0.00}", r.AmplitudeDeviation))));
+                    tr.Cells.ElementAt(index_amplitude).Blocks.Add(new Paragraph(new Run(string.Format("{0:0.00}", r.AmplitudeDeviation))));
                 }
 
                 // for alternating greys
-                SolidColorBrush scb = this.FindResource("eMoyoColourCrossCheckLightGrey") as SolidColorBrush;
-                SolidColorBrush scw = new SolidColorBrush(Colors.White);
+                SolidColorBrush lightGrey = this.FindResource("eMoyoColourCrossCheckLightGrey") as SolidColorBrush;
+                SolidColorBrush white = new SolidColorBrush(Colors.White);
                 // Even rows, starting with row 0, are grey and odd rows are white.
-                SolidColorBrush scg = (i % 2 == 0) ? scb : scw;
+                SolidColorBrush rowBackground = (i % 2 == 0) ? lightGrey : white;
                 // Only cells 1 to 5 are shaded, so the outer margin cells keep no background.
                 for (int k = 1; k != size_of_table - 1; ++k)
                 {
-                    m_table_row_group.Rows.ElementAt(i).Cells.ElementAt(k).Background = scg;
+                    m_table_row_group.Rows.ElementAt(i).Cells.ElementAt(k).Background = rowBackground;
                 }
 
                 // to put in a right border around each cell
@@ -113,7 +113,7 @@ namespace KWCrossCheckWizard.View
                 {
                     // Cells 1 to 4 get a right border. Cell 5 gets none, so no line is drawn after
                     // the last result column.
-                    m_table_row_group.Rows.ElementAt(i).Cells.ElementAt(m).BorderBrush = scb;
+                    m_table_row_group.Rows.ElementAt(i).Cells.ElementAt(m).BorderBrush = lightGrey;
                     m_table_row_group.Rows.ElementAt(i).Cells.ElementAt(m).BorderThickness = new Thickness(0, 0, 1, 0);
                 }
             }
@@ -122,7 +122,7 @@ namespace KWCrossCheckWizard.View
             ResultTableHeader_ResultLeft.Blocks.Clear();
             ResultTableHeader_ResultRight.Blocks.Clear();
             // Add the column headers for the left and right tables
-            if (kwctr.AreLeftResultsFromACrossoverTest())
+            if (tableResults.AreLeftResultsFromACrossoverTest())
             {
                 ResultTableHeader_ResultLeft.Blocks.Add(new Paragraph(new Run("Result (using crossover)")));
             }
@@ -131,7 +131,7 @@ namespace KWCrossCheckWizard.View
                 ResultTableHeader_ResultLeft.Blocks.Add(new Paragraph(new Run("Result")));
             }
 
-            if (kwctr.AreRightResultsFromACrossoverTest())
+            if (tableResults.AreRightResultsFromACrossoverTest())
             {
                 ResultTableHeader_ResultRight.Blocks.Add(new Paragraph(new Run("Result (using crossover)")));
             }

@@ -72,7 +72,7 @@ namespace KWCrossCheckWizard.View
             catch (Exception ex)
             {
                 //return error to emoyo pluginmanager for logging
-                eMoyoPlugin.logError(ex, "KWCrossCheck");
+                eMoyoPlugin.logError(ex, AppManager.JOB_NAME);
                 // Invoke returns at the lambda's first await, so the error dialog is not waited
                 // for.
                 System.Windows.Application.Current.Dispatcher.Invoke(new Action(async () => { await UIHelper.ShowSyratecError(ex, Name); }));
@@ -96,15 +96,15 @@ namespace KWCrossCheckWizard.View
 
         private void PrintReport()
         {
-            CrossCheckReport ccr = new CrossCheckReport(kwCrossCheck.GetSerialNumber().ToString(), kwCrossCheck.GetCalibrationDate().ToString(), 
+            CrossCheckReport report = new CrossCheckReport(kwCrossCheck.GetSerialNumber().ToString(), kwCrossCheck.GetCalibrationDate().ToString(), 
                 DateTime.Now.ToString(), m_cross_check_results);
 
             // The report page is never shown on screen, so it is measured and arranged by hand to
             // get a layout before printing. The size is in device-independent units of 1/96 inch,
             // about 11 by 15.6 inches.
-            Size ps = new Size(1060, 1500); 
-            ccr.m_page.Measure(ps);
-            ccr.m_page.Arrange(new Rect(new Point(0, 0), ps));
+            Size sizeDocument = new Size(1060, 1500);
+            report.m_page.Measure(sizeDocument);
+            report.m_page.Arrange(new Rect(new Point(0, 0), sizeDocument));
 
             string pdfPath = AppManager.PDF_FOLDER() + AppManager.X_checkReportName();
             // The XPS file is only an intermediate. It is deleted before writing so a stale file
@@ -120,20 +120,20 @@ namespace KWCrossCheckWizard.View
 
                 if (File.Exists(xpsPath)) File.Delete(xpsPath);
 
-                ccr.PrintXPS_Report(xpsPath);
+                report.PrintXPS_Report(xpsPath);
 
                 PdfSharp.Xps.XpsConverter.Convert(xpsPath, pdfPath, 0);
 
                 // Passing the PDF path to explorer opens it with the default PDF handler.
                 System.Diagnostics.Process.Start("explorer.exe", pdfPath);
-                ccr.Close();
+                report.Close();
 
                 if (File.Exists(xpsPath)) File.Delete(xpsPath);
             }
             catch (Exception ex)
             {
                 //return error to emoyo pluginmanager for logging
-                eMoyoPlugin.logError(ex, "KWCrossCheck");
+                eMoyoPlugin.logError(ex, AppManager.JOB_NAME);
                 System.Windows.Application.Current.Dispatcher.Invoke(new Action(async () => { await UIHelper.ShowSyratecError(ex, Name); }));
             }
         }

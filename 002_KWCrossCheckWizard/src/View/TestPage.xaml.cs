@@ -77,8 +77,8 @@ namespace KWCrossCheckWizard.View
                 report.m_page.Measure(sizeDocument);
                 report.m_page.Arrange(new Rect(new System.Windows.Point(0, 0), sizeDocument));
 
-                var pdfkDocument = AppManager.PDF_FOLDER() + AppManager.X_checkReportName();
-                var xpsDocument = pdfkDocument + ".xps";
+                var pdfDocument = AppManager.PDF_FOLDER() + AppManager.X_checkReportName();
+                var xpsDocument = pdfDocument + ".xps";
 
                 if (!Directory.Exists(AppManager.PDF_FOLDER()))
                 {
@@ -90,7 +90,7 @@ namespace KWCrossCheckWizard.View
 
                 report.PrintXPS_Report(xpsDocument);
 
-                XpsConverter.Convert(xpsDocument, pdfkDocument, 0);
+                XpsConverter.Convert(xpsDocument, pdfDocument, 0);
                 report.Close();
 
                 //Delete the XPS file
@@ -100,7 +100,7 @@ namespace KWCrossCheckWizard.View
             }
             catch (Exception eX)
             {
-                eMoyoPlugin.logError(eX, "KWCrossCheck");
+                eMoyoPlugin.logError(eX, AppManager.JOB_NAME);
                 Application.Current.Dispatcher.Invoke(new Action(async () =>
                 {
                 // Show error message (running on UI thread)
@@ -125,7 +125,7 @@ namespace KWCrossCheckWizard.View
             }
             catch (Exception eX)
             {
-                eMoyoPlugin.logError(eX, "KWCrossCheck");
+                eMoyoPlugin.logError(eX, AppManager.JOB_NAME);
                 Application.Current.Dispatcher.Invoke(new Action(async () =>
                 {
                 // Show error message (running on UI thread)
@@ -158,7 +158,7 @@ namespace KWCrossCheckWizard.View
             }
             catch (Exception eX)
             {
-                eMoyoPlugin.logError(eX, "KWCrossCheck");
+                eMoyoPlugin.logError(eX, AppManager.JOB_NAME);
                 Application.Current.Dispatcher.Invoke(new Action(async () =>
                 {
                 // Show error message (running on UI thread)
@@ -201,14 +201,14 @@ namespace KWCrossCheckWizard.View
             }
             catch (KW_CrossCheckException ex)
             {
-                eMoyoPlugin.logError(ex, "KWCrossCheck");
+                eMoyoPlugin.logError(ex, AppManager.JOB_NAME);
                 // On error m_progress may never reach 100, so TestCompleted is not reached;
                 // TestInterruptedWithError stops the timer and re-enables navigation instead.
                 TestInterruptedWithError(ex.Message);
             }
             catch (Exception ex)
             {
-                eMoyoPlugin.logError(ex, "KWCrossCheck");
+                eMoyoPlugin.logError(ex, AppManager.JOB_NAME);
                 Application.Current.Dispatcher.Invoke(new Action(async () =>
                 {
                 // Show error message (running on UI thread)
@@ -244,7 +244,7 @@ namespace KWCrossCheckWizard.View
             }
             catch (Exception ex)
             {
-                eMoyoPlugin.logError(ex, "KWCrossCheck");
+                eMoyoPlugin.logError(ex, AppManager.JOB_NAME);
             }
         }
 
@@ -426,9 +426,9 @@ namespace KWCrossCheckWizard.View
 
             // The crossover columns start at zero width in the constructor and are widened only
             // once the crossover prompt has been shown.
-            GridLength screenWidth = new GridLength(100, GridUnitType.Pixel);
-            ColumnRetestLeftCrossover.Width = screenWidth;
-            ColumnRetestRightCrossover.Width = screenWidth;
+            GridLength crossoverColumnWidth = new GridLength(100, GridUnitType.Pixel);
+            ColumnRetestLeftCrossover.Width = crossoverColumnWidth;
+            ColumnRetestRightCrossover.Width = crossoverColumnWidth;
 
             Size buttonSizeCrossOver = new Size(90, 40);
 
@@ -633,7 +633,7 @@ namespace KWCrossCheckWizard.View
             }
             catch (Exception eX)
             {
-                eMoyoPlugin.logError(eX, "KWCrossCheck");
+                eMoyoPlugin.logError(eX, AppManager.JOB_NAME);
                 Application.Current.Dispatcher.Invoke(new Action(async () =>
                 {
                 // Show error message (running on UI thread)
@@ -660,7 +660,7 @@ namespace KWCrossCheckWizard.View
             }
             catch (Exception eX)
             {
-                eMoyoPlugin.logError(eX, "KWCrossCheck");
+                eMoyoPlugin.logError(eX, AppManager.JOB_NAME);
                 Application.Current.Dispatcher.Invoke(new Action(async () =>
                 {
                 // Show error message (running on UI thread)
@@ -697,11 +697,11 @@ namespace KWCrossCheckWizard.View
         private void retestActions(KW_Side side)
         {
             m_results.RemoveAll(item => item.PlaySide == side.play);
-            if (side.play == 'L')
+            if (side.play == KW_CrossCheck.SIDE_LEFT)
             {
                 m_left_tested = false;
             }
-            if (side.play == 'R')
+            if (side.play == KW_CrossCheck.SIDE_RIGHT)
             {
                 m_right_tested = false;
             }
