@@ -74,26 +74,26 @@ namespace ZalneLor
                 PrintHandler = "",
                 Show = true,
                 ActionMake = new List<Registration.DataType> {
-                    new Registration.DataType { DataTypeCode = 1, DataFmtStd = 502 },    // audiogram
-                    new Registration.DataType { DataTypeCode = 15, DataFmtStd = 501 },   // tympanogram, left ear
-                    new Registration.DataType { DataTypeCode = 16, DataFmtStd = 501 },   // tympanogram, right ear
-                    new Registration.DataType { DataTypeCode = 3, DataFmtStd = 500 },
-                    new Registration.DataType { DataTypeCode = 4, DataFmtStd = 500 }
+                    new Registration.DataType { DataTypeCode = Audiogram502.DataTypeCode, DataFmtStd = Audiogram502.DataFormat },    // audiogram
+                    new Registration.DataType { DataTypeCode = Admittance501.LeftDataTypeCode, DataFmtStd = Admittance501.DataFormat },   // tympanogram, left ear
+                    new Registration.DataType { DataTypeCode = Admittance501.RightDataTypeCode, DataFmtStd = Admittance501.DataFormat },   // tympanogram, right ear
+                    new Registration.DataType { DataTypeCode = RealEar500.LeftDataTypeCode, DataFmtStd = RealEar500.DataFormat },
+                    new Registration.DataType { DataTypeCode = RealEar500.RightDataTypeCode, DataFmtStd = RealEar500.DataFormat }
                 },
                 ActionShow = new List<Registration.DataType> {
-                    new Registration.DataType { DataTypeCode = 1, DataFmtStd = 502 },
+                    new Registration.DataType { DataTypeCode = Audiogram502.DataTypeCode, DataFmtStd = Audiogram502.DataFormat },
                     new Registration.DataType { DataTypeCode = 1, DataFmtStd = 500 },
                     new Registration.DataType { DataTypeCode = 1, DataFmtStd = 200 },
                     new Registration.DataType { DataTypeCode = 1, DataFmtStd = 100 },
-                    new Registration.DataType { DataTypeCode = 15, DataFmtStd = 501 },
-                    new Registration.DataType { DataTypeCode = 16, DataFmtStd = 501 },
-                    new Registration.DataType { DataTypeCode = 3, DataFmtStd = 500 },
-                    new Registration.DataType { DataTypeCode = 4, DataFmtStd = 500 }
+                    new Registration.DataType { DataTypeCode = Admittance501.LeftDataTypeCode, DataFmtStd = Admittance501.DataFormat },
+                    new Registration.DataType { DataTypeCode = Admittance501.RightDataTypeCode, DataFmtStd = Admittance501.DataFormat },
+                    new Registration.DataType { DataTypeCode = RealEar500.LeftDataTypeCode, DataFmtStd = RealEar500.DataFormat },
+                    new Registration.DataType { DataTypeCode = RealEar500.RightDataTypeCode, DataFmtStd = RealEar500.DataFormat }
                 },
                 Protocols = null,
                 IMCServer = "",
                 ModuleAlias = new List<Registration.ModuleAlias> {
-                    new Registration.ModuleAlias { ManufacturerId = (short)HimsaManufacturerId, ModuleId = (short)LegacyAliasModuleId }, //legacy
+                    new Registration.ModuleAlias { ManufacturerId = HimsaManufacturerId, ModuleId = LegacyAliasModuleId }, //legacy
                 },
                 UninstallCmd = "",
                 Version = version

@@ -952,15 +952,15 @@ namespace ZalneLor
             // Without a stored plan, completeness is judged by the shape of the stored types: a
             // stored type 1 counts as complete on its own, and codes 15 and 16 (or 3 and 4) count
             // only as a pair. For example, {15} alone is incomplete, while {15, 16} is complete.
-            if (stored.Contains((short)1)) return true;
-            if (stored.Contains((short)15) ||
-                stored.Contains((short)16))
-                return stored.Contains((short)15) &&
-                       stored.Contains((short)16);
-            if (stored.Contains((short)3) ||
-                stored.Contains((short)4))
-                return stored.Contains((short)3) &&
-                       stored.Contains((short)4);
+            if (stored.Contains(Audiogram502.DataTypeCode)) return true;
+            if (stored.Contains(Admittance501.LeftDataTypeCode) ||
+                stored.Contains(Admittance501.RightDataTypeCode))
+                return stored.Contains(Admittance501.LeftDataTypeCode) &&
+                       stored.Contains(Admittance501.RightDataTypeCode);
+            if (stored.Contains(RealEar500.LeftDataTypeCode) ||
+                stored.Contains(RealEar500.RightDataTypeCode))
+                return stored.Contains(RealEar500.LeftDataTypeCode) &&
+                       stored.Contains(RealEar500.RightDataTypeCode);
             // A stored set that matches none of the shapes above counts as complete, so it is not
             // offered again.
             return true;

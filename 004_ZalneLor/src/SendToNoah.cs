@@ -165,7 +165,7 @@ namespace ZalneLor
                 case TestKind.Tympanometry:
                     TympanometryConverter.Conversion tympanometry = TympanometryConverter.Convert(json, note.Caption);
                     converted.Reason = tympanometry.Reason;
-                    converted.Format = 501;
+                    converted.Format = Admittance501.DataFormat;
                     foreach (TympanogramExport ear in tympanometry.Ears)
                         converted.Parts[Admittance501.DataTypeCodeFor(ear.Ear)] = Admittance501.Build(ear);
                     break;

@@ -56,9 +56,9 @@ namespace ZalneLor
 
         private static string DescribeType(short code, short format)
         {
-            if (code == 15) return "tympanometry, LEFT ear";
-            if (code == 16) return "tympanometry, RIGHT ear";
-            if (code == 1) return "audiogram - tone and speech share this type";
+            if (code == Admittance501.LeftDataTypeCode) return "tympanometry, LEFT ear";
+            if (code == Admittance501.RightDataTypeCode) return "tympanometry, RIGHT ear";
+            if (code == Audiogram502.DataTypeCode) return "audiogram - tone and speech share this type";
             return "unrecognised";
         }
 
