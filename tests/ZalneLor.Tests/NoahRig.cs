@@ -18,7 +18,7 @@ namespace ZalneLor.Tests
     {
         static readonly string NoahFolder = BuiltFolder("stubs/Noah/Noah4");
         /// <summary>The module as built, with the UI Automation stand-ins beside it.</summary>
-        public static readonly string ModuleExe = Path.Combine(BuiltFolder("004_ZalneLor"), "ZalneLor.exe");
+        public static readonly string ModuleExe = Path.Combine(BuiltFolder("ZalneLor"), "ZalneLor.exe");
         static readonly string LogFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BelvaDex", "Logs", "ZalneLor.log");
         public static readonly string SettingsFile = Path.Combine(AdapterRig.AppsFolder, "ZalneLor", "settings.ini");
         readonly long _logStart;
