@@ -62,7 +62,7 @@ namespace RenriNix
                 // Exit codes: 10 for a folder or status problem, 11 for an invalid request, 12
                 // when BelvaDex is missing or refuses the hand-off, 13 for a lock or conflict, 16
                 // when the request is already final.
-                return 10;
+                return ExitCodes.RequestMissing;
             }
 
             exchangeFolder = Path.GetFullPath(exchangeFolder);
@@ -71,7 +71,7 @@ namespace RenriNix
             if (!File.Exists(requestPath))
             {
                 StatusFile.Write(exchangeFolder, null, RequestState.Failed, "request.json was not found in the folder.");
-                return 10;
+                return ExitCodes.RequestMissing;
             }
 
             List<string> problems = new List<string>();
@@ -81,7 +81,7 @@ namespace RenriNix
             {
                 StatusFile.Write(exchangeFolder, legacyPath, RequestState.Failed,
                     "request.json is not valid: " + string.Join(" ", problems));
-                return 11;
+                return ExitCodes.RequestInvalid;
             }
 
             // A request already resolved is never reopened.
@@ -91,7 +91,7 @@ namespace RenriNix
             if (existingState != null && StatusFile.IsFinal(existingState))
             {
                 TestRequestLog.Info("Intake: request " + request.RequestId + " is already " + existingState + "; not reopened (exit 16).");
-                return 16;
+                return ExitCodes.AlreadyFinished;
             }
 
             // Either an installed executable or a running process is enough to go on.
@@ -99,7 +99,7 @@ namespace RenriNix
             {
                 StatusFile.Write(exchangeFolder, request.RequestId, RequestState.Failed,
                     "BelvaDex is not installed correctly on this PC.");
-                return 12;
+                return ExitCodes.NotInstalled;
             }
 
             AppFolderAccess.EnsureFolders();
@@ -125,7 +125,7 @@ namespace RenriNix
                 TestRequestLog.Error("Intake: the intake lock could not be opened", exception);
                 StatusFile.Write(exchangeFolder, request.RequestId, RequestState.Failed,
                     "Another test request is being started on this PC under another Windows account.");
-                return 13;
+                return ExitCodes.AnotherRequestOpen;
             }
             using (intakeLock)
             {
@@ -147,7 +147,7 @@ namespace RenriNix
                     {
                         StatusFile.Write(exchangeFolder, request.RequestId, RequestState.Failed,
                             "Another test request is being started on this PC at the same moment.");
-                        return 13;
+                        return ExitCodes.AnotherRequestOpen;
                     }
 
                     // Everything that reads and writes the open-request registry runs inside the
@@ -178,7 +178,7 @@ namespace RenriNix
             {
                 StatusFile.Write(exchangeFolder, request.RequestId, RequestState.Failed,
                     "BelvaDex could not check whether another request is open on this PC.");
-                return 13;
+                return ExitCodes.AnotherRequestOpen;
             }
 
             if (existing != null)
@@ -192,7 +192,7 @@ namespace RenriNix
                     TestRequestLog.Info("Intake: request " + request.RequestId + " is already open - resuming.");
                     // On a resume, nothing is filed again; only another waiting half is started.
                     StartAwait(request.RequestId);
-                    return 0;
+                    return ExitCodes.Accepted;
                 }
 
                 // A different request whose folder still exists blocks this one. Only a vanished
@@ -201,7 +201,7 @@ namespace RenriNix
                 {
                     StatusFile.Write(exchangeFolder, request.RequestId, RequestState.Failed,
                         "Another test request is already open on this PC.");
-                    return 13;
+                    return ExitCodes.AnotherRequestOpen;
                 }
 
                 // The opening caller is gone for good: its folder no longer exists.
@@ -220,7 +220,7 @@ namespace RenriNix
             if (!statusWritten)
             {
                 TestRequestLog.Error("Intake: status.json cannot be written into the exchange folder; nothing filed.");
-                return 10;
+                return ExitCodes.RequestMissing;
             }
 
             // File the Patient before BelvaDex is opened at all: it carries exactly one
@@ -236,7 +236,7 @@ namespace RenriNix
                 TestRequestLog.Error("Intake: the patient hand-off could not be written", exception);
                 StatusFile.Write(exchangeFolder, request.RequestId, RequestState.Failed,
                     "BelvaDex could not take the patient: " + exception.Message);
-                return 12;
+                return ExitCodes.NotInstalled;
             }
 
             // The registry is written only after the drop exists, so it always names the drop file
@@ -257,7 +257,7 @@ namespace RenriNix
             // The launcher returns 0 straight after this; the outcome of the wait is reported only
             // through status.json.
             StartAwait(request.RequestId);
-            return 0;
+            return ExitCodes.Accepted;
         }
 
         private static void StartAwait(string requestId)
@@ -654,7 +654,7 @@ namespace RenriNix
                     return Answer(open.RequestId, "cancelled", note, 0);
                 }
 
-                string gaVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
+                string adapterVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
                 string pdfPath = Path.Combine(open.ExchangeFolder, "report.pdf");
                 JsonObject result;
                 try
@@ -662,7 +662,7 @@ namespace RenriNix
                     // The parcel's note list is replaced with the filtered one, so the builder
                     // never sees unsupported tests.
                     parcel.Notes = returnable;
-                    result = ResultJsonBuilder.Build(parcel, open, gaVersion);
+                    result = ResultJsonBuilder.Build(parcel, open, adapterVersion);
                 }
                 catch (Exception exception)
                 {
